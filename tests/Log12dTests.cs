@@ -39,6 +39,11 @@ public class Log12dTests
 
         string first = File.ReadAllLines(Path.Combine(work, "run.log"))[0];
         Assert.Matches(@"^PID: \[" + Environment.ProcessId + @"\] .+ : Process Started: tool$", first);
+
+        string bare = Path.GetRandomFileName();
+        new Log12d().check_for_log_file(new[] { "--log", bare }, "tool");
+        Assert.True(File.Exists(bare));
+        File.Delete(bare);
     }
 
     [Theory]
@@ -113,6 +118,12 @@ public class Log12dTests
         ConfigurationManager.RefreshSection("appSettings");
         new Log12d().message_log_print("default");
         Assert.Contains("default", File.ReadAllText(Path.Combine(folder, "oblazo.log")));
+
+        string other = temp_path();
+        File.WriteAllText(config, "<configuration><appSettings><add key=\"LogFolder\" value=\"" + other + "\" /></appSettings></configuration>");
+        ConfigurationManager.RefreshSection("appSettings");
+        new Log12d().message_log_print("missing");
+        Assert.Contains("missing", File.ReadAllText(Path.Combine(other, "oblazo.log")));
     }
 
     [Fact]

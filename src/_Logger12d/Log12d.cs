@@ -289,7 +289,8 @@ namespace _Logger12d
                     {
                         string folder_path = Path.GetDirectoryName(path.TrimEnd());
                         di = check_folder(folder_path);
-                        if (di != null)
+                        // A bare file name has no folder and is used as given.
+                        if (di != null || folder_path.Length == 0)
                         {
                             file_path = path.TrimEnd();
                         }
@@ -300,10 +301,9 @@ namespace _Logger12d
                 }
                 else
                 {
-                    // This throws when either setting is missing, and the catch block then leaves
-                    // the log files unset.
-                    string pconfigFolder = ConfigurationManager.AppSettings[configVarFolder].ToString();
-                    string pconfigFile = ConfigurationManager.AppSettings[configVarFile].ToString();
+                    // A missing setting counts as empty, so the default log name below applies.
+                    string pconfigFolder = ConfigurationManager.AppSettings[configVarFolder] ?? "";
+                    string pconfigFile = ConfigurationManager.AppSettings[configVarFile] ?? "";
                     //  File.config vars
                     di = check_folder(pconfigFolder);
                     if (pconfigFile.Length > 0)

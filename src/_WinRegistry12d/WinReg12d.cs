@@ -36,7 +36,7 @@ namespace _WinRegistry12d
         public static int ERROR_CANTWRITE = 5;
         public static int ERROR_OUTOFMEMORY = 6;
         public static int ERROR_ARENA_TRASHED = 7;
-        public static int ERROR_ACCESS_DENIED = 8;
+        public static int ERROR_ACCESS_DENIED = 5;
         public static int ERROR_INVALID_PARAMETERS = 87;
         public static int ERROR_NO_MORE_ITEMS = 259;
 
