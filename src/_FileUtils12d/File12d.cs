@@ -36,7 +36,6 @@ namespace _FileUtils12d
         public static bool wait_on_file(ref string file_path, int max_wait_ms, int retry_interval_ms, bool need_exclusive)
         {
             Stopwatch sw = Stopwatch.StartNew();
-            int max_wait = max_wait_ms;
             do
             {
                 bool try_shared = true;
@@ -77,7 +76,7 @@ namespace _FileUtils12d
 
                 // The timeout is checked only after a failed attempt, so the wait can run up to
                 // one retry interval past the limit.
-                if (sw.ElapsedMilliseconds > max_wait)
+                if (sw.ElapsedMilliseconds > max_wait_ms)
                 {
                     throw new Exception($"wait_on_file {file_path} timed out");
                 }
@@ -100,12 +99,11 @@ namespace _FileUtils12d
         {
             Exception hide = null;
             Stopwatch sw = Stopwatch.StartNew();
-            int max_wait = max_wait_ms;
             // Polls until the path no longer exists; hide is never assigned, so the exception
             // carries no inner exception.
             while(File.Exists(file_path))
             {
-                if (sw.ElapsedMilliseconds > max_wait)
+                if (sw.ElapsedMilliseconds > max_wait_ms)
                     throw new Exception($"wait_on_file {file_path} failed to release: {hide}", hide);
                 Thread.Sleep(retry_interval_ms);
             }
@@ -115,7 +113,6 @@ namespace _FileUtils12d
         public static bool wait_on_delete_folder(ref DirectoryInfo folder, int max_wait_ms, int retry_interval_ms)
         {
             Stopwatch sw = Stopwatch.StartNew();
-            int max_wait = max_wait_ms;
             while (folder.Exists)
             {
                 try
@@ -127,7 +124,7 @@ namespace _FileUtils12d
                 {
                     // Delete failures are retried until the time limit; after that the last
                     // failure is replaced by a timeout exception.
-                    if (sw.ElapsedMilliseconds > max_wait)
+                    if (sw.ElapsedMilliseconds > max_wait_ms)
                     {
                         throw new Exception($"wait on delete folder {folder.Name} timeout");
                     }
