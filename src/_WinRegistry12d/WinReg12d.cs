@@ -56,7 +56,7 @@ namespace _WinRegistry12d
                                        KEY_NOTIFY) & (~SYNCHRONIZE));
 
         public static int KEY_ALL_ACCESS = 0x3F;
-        public static int NOT_SYNCHRONIZE = ~0x100000;
+        public static int NOT_SYNCHRONIZE = ~SYNCHRONIZE;
 
         public static int REG_OPTION_NON_VOLATILE = 0x0;
 
@@ -64,7 +64,7 @@ namespace _WinRegistry12d
         public static string ReadRegKey(UIntPtr rootKey, string keyPath, string valueName)
         {
             UIntPtr hKey;
-            if (RegOpenKeyEx(rootKey, keyPath, 0, WinReg12d.KEY_READ, out hKey) == 0)
+            if (RegOpenKeyEx(rootKey, keyPath, 0, WinReg12d.KEY_READ, out hKey) == ERROR_NONE)
             {
                 // lpcbData counts bytes, so 1024 bytes holds 512 UTF-16 characters, well within
                 // the 2048-character builder.
@@ -76,7 +76,7 @@ namespace _WinRegistry12d
 
                 // Any failure, including a value too large for the buffer, returns null; the key
                 // is closed in both cases.
-                if (RegQueryValueEx(hKey, valueName, 0, out lpType, lpData, ref lpcbData) == 0)
+                if (RegQueryValueEx(hKey, valueName, 0, out lpType, lpData, ref lpcbData) == ERROR_NONE)
                 {
                     keyvalue = lpData.ToString();
                 }
