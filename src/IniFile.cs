@@ -23,12 +23,12 @@ public class IniFile
     {
         // The buffer must already be 1024 characters long, since nSize tells the API how many
         // characters it may overwrite.
-        string trim_append = new string(' ', 1024);
+        string return_buffer = new string(' ', 1024);
 
         // The native call writes into the preallocated 1024-character string; the value ends at
         // the first NUL, so everything after it is discarded by the split.
-        GetPrivateProfileString(category, key, defaultValue, trim_append, 1024, iniFile);
-        string[] parts = trim_append.Split('\0');
+        GetPrivateProfileString(category, key, defaultValue, return_buffer, 1024, iniFile);
+        string[] parts = return_buffer.Split('\0');
         return parts[0];
     }
 
