@@ -242,7 +242,7 @@ namespace _Logger12d
                     }
                     else if ((argIndex + 1) < args.Length)
                     {
-                        txt = args[argIndex = argIndex + 1];
+                        txt = args[++argIndex];
                     }
                 }
             }
